@@ -44,7 +44,7 @@ namespace Obdabex.DB.Common
             sqlCommand.Parameters.Clear();
             for (int i=0;i<strParams.Length;i++)
             {
-                sqlCommand.Parameters.Add(strParams[i],strValues[i]);
+                sqlCommand.Parameters.AddWithValue(strParams[i],strValues[i]);
             }
             if (sc.State!=ConnectionState.Open)
                 sc.Open();
@@ -76,7 +76,7 @@ namespace Obdabex.DB.Common
             sqlCommand.Parameters.Clear();
             for (int i=0;i<strParams.Length;i++)
             {
-                sqlCommand.Parameters.Add(strParams[i],strValues[i]);
+                sqlCommand.Parameters.AddWithValue(strParams[i],strValues[i]);
             }
             if (sc.State!=ConnectionState.Open)
                 sc.Open();
