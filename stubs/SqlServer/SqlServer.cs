@@ -61,19 +61,24 @@ public static class SqlServer
                     {
                         int request=r.ReadUInt16();
                         if (request==5)
+                        {
                             tran=db.BeginTransaction();
-                        else if (request==7)
-                            tran.Commit();
+                            w.Write(new byte[] { 0xE3, 11, 0, 8, 8, 1, 0, 0, 0, 0, 0, 0, 0, 0 });
+                        }
                         else
-                            tran.Rollback();
-                        if (request!=5)
+                        {
+                            if (request==7)
+                                tran.Commit();
+                            else
+                                tran.Rollback();
                             tran=null;
-                        w.Write(request==5 ? new byte[] { 0xE3, 11, 0, 8, 8, 1, 0, 0, 0, 0, 0, 0, 0, 0 } : new byte[] { 0xE3, 11, 0, (byte)(request + 2), 0, 8, 1, 0, 0, 0, 0, 0, 0, 0 });
+                            w.Write(new byte[] { 0xE3, 11, 0, (byte)(request + 2), 0, 8, 1, 0, 0, 0, 0, 0, 0, 0 });
+                        }
                         Done(w, 0xFD, 0, 0);
                     }
                     else if (type==1)
                     {
-                        command.CommandText=Regex.Replace(Encoding.Unicode.GetString(r.ReadBytes(1 << 30)), @"SET \w+ O(N|FF);", "");
+                        command.CommandText=Regex.Replace(Encoding.Unicode.GetString(r.ReadBytes((int)(r.BaseStream.Length - r.BaseStream.Position))), @"SET \w+ O(N|FF);", "");
                         Run(w, command, 0xFD);
                     }
                     else
